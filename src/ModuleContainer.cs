@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Xml;
 using System.Collections.Generic;
@@ -79,11 +80,9 @@ namespace Agilent.Sa.Module.Security
                     {
                         while (Contains(assemblies, m_DeviceName + "_" + index.ToString()))
                         {
-                           // Bus and device numbers are taken from the entry at position index,
-                           // not from the entry whose id matched, so this relies on the list order
-                           // following the id numbering.
-                           int busNumber = ((HardwareProxy.AssemblyInfo)assemblies[index]).BusNumber;
-                           int deviceNumber = ((HardwareProxy.AssemblyInfo)assemblies[index]).DeviceNumber;
+                           HardwareProxy.AssemblyInfo assembly = assemblies.Cast<HardwareProxy.AssemblyInfo>().First(info => info.AssemblyId == m_DeviceName + "_" + index.ToString());
+                           int busNumber = assembly.BusNumber;
+                           int deviceNumber = assembly.DeviceNumber;
 
                            // index is bumped after it is passed in, so the module gets n and the
                            // next pass looks for n + 1.

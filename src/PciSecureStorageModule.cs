@@ -492,9 +492,9 @@ namespace Agilent.Sa.Module.Security
 
             if (data != null)
             {
-                // + binds tighter than &, so this is (Length + 127) & ~127, capped at the latch
-                // size: 200 bytes become 256.
-                eepromSize = Math.Min(data.Length + mc_MinWriteMask & ~mc_MinWriteMask, latch.NumberOfBytes);
+                // + binds tighter than &, so this is (Length + 4 + 127) & ~127, the 4-byte length
+                // header included, capped at the latch size: 124 bytes become 128, 128 become 256.
+                eepromSize = Math.Min(data.Length + 4 + mc_MinWriteMask & ~mc_MinWriteMask, latch.NumberOfBytes);
             }
             else
             {

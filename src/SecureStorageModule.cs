@@ -24,10 +24,10 @@ namespace Agilent.Sa.Module.Security
                 // Each getter copies the field under the system-wide lock so a write in another
                 // process is not seen half done; Lock throws TimeoutException after 10 s.
                 GlobalMutex.Lock();
-                // Unlike the getters below, this one does not move mutex errors into the module
-                // list, so they stay in the shared static list until another call drains them.
                 string result = m_SerialNumber;
                 GlobalMutex.Unlock();
+                m_ErrorList.AddRange(GlobalMutex.ErrorList);
+                GlobalMutex.ClearErrors();
                 return result;
             }
         }
@@ -188,7 +188,7 @@ namespace Agilent.Sa.Module.Security
 
         /// <summary>
         /// Null and a zero-length array both erase the field; any other array is written at its own
-        /// length rounded up.
+        /// length plus its 4-byte length header, rounded up.
         /// </summary>
         public bool SetLicensing(byte[] value, uint authCode)
         {
