@@ -77,18 +77,19 @@ namespace Agilent.Sa.Module.Security
         {
             ICryptoTransform decryptor = m_AesCrypto.CreateDecryptor(key, m_AesCrypto.IV);
             byte[] result = new byte[source.Length];
+            int length;
 
             using (MemoryStream memoryStream = new MemoryStream(source))
             {
                 using (CryptoStream cryptoStream = new CryptoStream(memoryStream, decryptor, CryptoStreamMode.Read))
                 {
-                    cryptoStream.Read(result, 0, source.Length);
+                    length = cryptoStream.Read(result, 0, source.Length);
                     cryptoStream.Close();
                 }
             }
 
-            // Resize to half - so that the 'expanded' encryption overhead is removed
-            Array.Resize(ref result, source.Length / 2);
+            // Resize to the bytes read - so that the 'expanded' encryption overhead is removed
+            Array.Resize(ref result, length);
 
             return result;
         }

@@ -130,7 +130,10 @@ namespace Agilent.Sa.Module.Security
             string localPath = Environment.CurrentDirectory + "\\" + m_DeviceFilename;
             string hardwarePath = string.Empty;
             if (sa != null)
+            {
                 hardwarePath = (string)(sa.GetValue("HardwarePath")) + m_DeviceFilename;
+                sa.Close();
+            }
 
             if (File.Exists(localPath))
             {
@@ -220,7 +223,10 @@ namespace Agilent.Sa.Module.Security
                 string localPath = Environment.CurrentDirectory + "\\" + m_DefaultFilename;
                 string hardwarePath = string.Empty;
                 if (sa != null)
+                {
                     hardwarePath = (string)(sa.GetValue("HardwarePath")) + m_DefaultFilename;
+                    sa.Close();
+                }
 
                 if (File.Exists(localPath))
                 {

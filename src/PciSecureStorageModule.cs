@@ -121,8 +121,7 @@ namespace Agilent.Sa.Module.Security
                         // A new key leaves data encrypted under the old key unreadable, so the
                         // return below skips reading the other fields and leaves them empty.
                         m_ModuleId = Encryption.GenerateKey();
-                        // IsValid here only reflects the latch write; WriteCryptoKeyToEeprom
-                        // itself always returns true.
+                        // IsValid here only reflects the latch write.
                         IsValid = WriteCryptoKeyToEeprom(m_ModuleIdLatch, Encryption.EmbedChecksum(m_ModuleId));
 
                         return; //< Nothing else matters - we must do write the encryption key and CRC, or error out.
@@ -444,8 +443,6 @@ namespace Agilent.Sa.Module.Security
                 // If the encrypted string length cannot fit into the byte array, truncate it
                 if (length > latch.NumberOfBytes)
                 {
-                    // Only the stored length is cut; the copy below still uses the full encrypted
-                    // length.
                     length = latch.NumberOfBytes - 4;
                     LogError("Write error, field size too small; write truncated.");
                 }
@@ -457,7 +454,7 @@ namespace Agilent.Sa.Module.Security
                 eepromBytes[3] = (byte)((length >> (3 << 3)) & 0xFF);
 
                 // Copy the encrypted string into the byte array
-                Array.Copy(encryptedString, 0, eepromBytes, 4, encryptedString.Length);
+                Array.Copy(encryptedString, 0, eepromBytes, 4, length - 4);
             }
 
             try
@@ -538,7 +535,7 @@ namespace Agilent.Sa.Module.Security
                 eepromBytes[3] = (byte)((length >> (3 << 3)) & 0xFF);
 
                 // Copy the data into the byte array
-                Array.Copy(data, 0, eepromBytes, 4, data.Length);
+                Array.Copy(data, 0, eepromBytes, 4, length - 4);
             }
             
             try
@@ -582,13 +579,12 @@ namespace Agilent.Sa.Module.Security
                 // If the key length cannot fit into the byte array, truncate it (this shouldn't be a problem in regular usage)
                 if (length > latch.NumberOfBytes)
                 {
-                    // The copy below still uses key.Length, so this only affects the error log.
                     length = latch.NumberOfBytes;
                     LogError("Write error, field size too small; write truncated");
                 }
 
                 // Copy the key into the byte array
-                Array.Copy(key, eepromBytes, key.Length);
+                Array.Copy(key, eepromBytes, length);
             }
 
             try
@@ -598,10 +594,9 @@ namespace Agilent.Sa.Module.Security
             // Hardware could be told it has 4 bytes, but is built differently - and the write fails
             catch (Exception)
             {
-                IsValid = false;
+                result = false;
                 LogError("Write error, hardware failure.");
             }
-            // Always true; a hardware failure is signalled only by IsValid being false.
             return result;
         }
 
@@ -683,12 +678,19 @@ namespace Agilent.Sa.Module.Security
                     // Take the four bytes out that contain the data length - we'll fill the rest in when we query again
                     bytesAllocated = lengthReadFromEeprom - 4;
 
+                    // A stored length shorter than its own header is corrupt
+                    if (lengthReadFromEeprom < 4)
+                    {
+                        LogError("Read error, invalid stored length; read failure");
+                        return false;
+                    }
+
                     // Make sure we don't read more bytes back than chip provides (in total amount)
                     if (lengthReadFromEeprom > latch.NumberOfBytes)
                     {
-                        // Capped at the latch size; the data length is cut by a further 4.
+                        // Capped at the latch size, and the data length with it.
                         lengthReadFromEeprom = latch.NumberOfBytes;
-                        bytesAllocated -= 4;
+                        bytesAllocated = lengthReadFromEeprom - 4;
                         LogError("Read error, field size too small; read truncated");
                     }
 

@@ -67,14 +67,17 @@ namespace Agilent.Sa.Module.Security
                     }
                 }
 
-                if (!m_HardwareBuilt)
+                lock (m_SyncRoot)
                 {
-                    AuthenticationService.AddKey("GeneralUse", m_GeneralUseKeyPieces.ElementAt(1) as int[], m_GeneralUseKeyPieces.ElementAt(2) as byte[]);
-                    AuthenticationService.AddKey("RewriteUse", m_RewriteUseKeyPieces.ElementAt(1) as int[], m_RewriteUseKeyPieces.ElementAt(2) as byte[]);
-                    m_HardwareBuilt = true;
-                    // Setup the storage modules after all keys have been built (and validators created).
-                    SetupStorage();
-                } 
+                    if (!m_HardwareBuilt)
+                    {
+                        AuthenticationService.AddKey("GeneralUse", m_GeneralUseKeyPieces.ElementAt(1) as int[], m_GeneralUseKeyPieces.ElementAt(2) as byte[]);
+                        AuthenticationService.AddKey("RewriteUse", m_RewriteUseKeyPieces.ElementAt(1) as int[], m_RewriteUseKeyPieces.ElementAt(2) as byte[]);
+                        m_HardwareBuilt = true;
+                        // Setup the storage modules after all keys have been built (and validators created).
+                        SetupStorage();
+                    }
+                }
 			 
                 return m_Instance;
             }

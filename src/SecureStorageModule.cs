@@ -86,73 +86,75 @@ namespace Agilent.Sa.Module.Security
             SecureStorageField toErase = SecureStorageField.Uninitialized;
 
             GlobalMutex.Lock();
-
-            // Both codes are checked against this module's ConfigName ("Module<n>"), so a code is
-            // bound to one module.
-            bool rewrite = AuthenticationService.Instance.ValidateAuthorizationCode(ConfigName, authCode, "RewriteUse");
-            bool general = AuthenticationService.Instance.ValidateAuthorizationCode(ConfigName, authCode, "GeneralUse");
-
-            // Serial number and model number only get written once in a module's lifetime
-            if (rewrite || (general && (string.IsNullOrEmpty(m_SerialNumber) && string.IsNullOrEmpty(m_ModelNumber))))
+            try
             {
-                // The in-memory values change before the hardware write, so a failed write leaves
-                // them out of step with storage.
-                m_SerialNumber = serialNumber;
-                m_ModelNumber = modelNumber;
+                // Both codes are checked against this module's ConfigName ("Module<n>"), so a code is
+                // bound to one module.
+                bool rewrite = AuthenticationService.Instance.ValidateAuthorizationCode(ConfigName, authCode, "RewriteUse");
+                bool general = AuthenticationService.Instance.ValidateAuthorizationCode(ConfigName, authCode, "GeneralUse");
 
-                // Mark these for updating since they are not empty
-                if (serialNumber != string.Empty)
+                // Serial number and model number only get written once in a module's lifetime
+                if (rewrite || (general && (string.IsNullOrEmpty(m_SerialNumber) && string.IsNullOrEmpty(m_ModelNumber))))
                 {
-                    toWrite = SecureStorageField.SerialNumber;
-                }
-                else
-                {
-                    toErase = SecureStorageField.SerialNumber;
+                    // The in-memory values change before the hardware write, so a failed write leaves
+                    // them out of step with storage.
+                    m_SerialNumber = serialNumber;
+                    m_ModelNumber = modelNumber;
+
+                    // Mark these for updating since they are not empty
+                    if (serialNumber != string.Empty)
+                    {
+                        toWrite = SecureStorageField.SerialNumber;
+                    }
+                    else
+                    {
+                        toErase = SecureStorageField.SerialNumber;
+                    }
+
+                    if (modelNumber != string.Empty)
+                    {
+                        toWrite |= SecureStorageField.ModelNumber;
+                    }
+                    else
+                    {
+                        toErase |= SecureStorageField.ModelNumber;
+                    }
                 }
 
-                if (modelNumber != string.Empty)
+                // Manufacturing ID may be written many times during the module's lifetime (the owner can have a new owner ID)
+                if (rewrite || general)
                 {
-                    toWrite |= SecureStorageField.ModelNumber;
+                    m_ManufacturingId = manufacturingId;
+
+                    // Mark this for updating since it is not empty
+                    if (manufacturingId != string.Empty)
+                    {
+                        toWrite |= SecureStorageField.ManufacturingId;
+                    }
+                    else
+                    {
+                        toErase |= SecureStorageField.ManufacturingId;
+                    }
                 }
-                else
+
+                // Write out anything new to the device
+                if ((int)toWrite != 0)
                 {
-                    toErase |= SecureStorageField.ModelNumber;
+                    CommitData(toWrite);
+                    result = true;
+                }
+
+                // Erase anything new from the device
+                if ((int)toErase != 0)
+                {
+                    EraseData(toErase);
+                    result = true;
                 }
             }
-
-            // Manufacturing ID may be written many times during the module's lifetime (the owner can have a new owner ID)
-            if (rewrite || general)
+            finally
             {
-                m_ManufacturingId = manufacturingId;
-
-                // Mark this for updating since it is not empty
-                if (manufacturingId != string.Empty)
-                {
-                    toWrite |= SecureStorageField.ManufacturingId;
-                }
-                else
-                {
-                    toErase |= SecureStorageField.ManufacturingId;
-                }
+                GlobalMutex.Unlock();
             }
-
-            // Write out anything new to the device
-            if ((int)toWrite != 0)
-            {
-                CommitData(toWrite);
-                result = true;
-            }
-
-            // Erase anything new from the device
-            if ((int)toErase != 0)
-            {
-                EraseData(toErase);
-                result = true;
-            }
-
-            // If code between Lock and Unlock throws, the mutex is never released; Unlock only
-            // runs on the normal path.
-            GlobalMutex.Unlock();
             m_ErrorList.AddRange(GlobalMutex.ErrorList);
             GlobalMutex.ClearErrors();
             return result;
@@ -194,30 +196,35 @@ namespace Agilent.Sa.Module.Security
         {
             bool result = false;
             GlobalMutex.Lock();
-
-            bool rewrite = AuthenticationService.Instance.ValidateAuthorizationCode(ConfigName, authCode, "RewriteUse");
-            bool general = AuthenticationService.Instance.ValidateAuthorizationCode(ConfigName, authCode, "GeneralUse");
-
-            if (rewrite || general)
+            try
             {
-                // The caller's array is kept by reference and not copied.
-                m_Licensing = value;
+                bool rewrite = AuthenticationService.Instance.ValidateAuthorizationCode(ConfigName, authCode, "RewriteUse");
+                bool general = AuthenticationService.Instance.ValidateAuthorizationCode(ConfigName, authCode, "GeneralUse");
 
-                // If the byte array is null or has no length
-                if (m_Licensing != null && m_Licensing.Length > 0)
+                if (rewrite || general)
                 {
-                    CommitData(SecureStorageField.Licensing);
-                }
-                else
-                {
-                    EraseData(SecureStorageField.Licensing);
-                }
+                    // The caller's array is kept by reference and not copied.
+                    m_Licensing = value;
 
-                // True means authorised and attempted; check IsValid for whether the hardware
-                // write went through.
-                result = true;
+                    // If the byte array is null or has no length
+                    if (m_Licensing != null && m_Licensing.Length > 0)
+                    {
+                        CommitData(SecureStorageField.Licensing);
+                    }
+                    else
+                    {
+                        EraseData(SecureStorageField.Licensing);
+                    }
+
+                    // True means authorised and attempted; check IsValid for whether the hardware
+                    // write went through.
+                    result = true;
+                }
             }
-            GlobalMutex.Unlock();
+            finally
+            {
+                GlobalMutex.Unlock();
+            }
             m_ErrorList.AddRange(GlobalMutex.ErrorList);
             GlobalMutex.ClearErrors();
             return result;
@@ -230,27 +237,32 @@ namespace Agilent.Sa.Module.Security
         {
             bool result = false;
             GlobalMutex.Lock();
-
-            bool rewrite = AuthenticationService.Instance.ValidateAuthorizationCode(ConfigName, authCode, "RewriteUse");
-            bool general = AuthenticationService.Instance.ValidateAuthorizationCode(ConfigName, authCode, "GeneralUse");
-
-            if (rewrite || general)
+            try
             {
-                m_HardwareStatistics = value;
-                
-                // If the byte array is null or has no length
-                if (m_HardwareStatistics != null && m_HardwareStatistics.Length > 0)
-                {
-                    CommitData(SecureStorageField.HardwareStatistics);
-                }
-                else
-                {
-                    EraseData(SecureStorageField.HardwareStatistics);
-                }
+                bool rewrite = AuthenticationService.Instance.ValidateAuthorizationCode(ConfigName, authCode, "RewriteUse");
+                bool general = AuthenticationService.Instance.ValidateAuthorizationCode(ConfigName, authCode, "GeneralUse");
 
-                result = true;
+                if (rewrite || general)
+                {
+                    m_HardwareStatistics = value;
+                
+                    // If the byte array is null or has no length
+                    if (m_HardwareStatistics != null && m_HardwareStatistics.Length > 0)
+                    {
+                        CommitData(SecureStorageField.HardwareStatistics);
+                    }
+                    else
+                    {
+                        EraseData(SecureStorageField.HardwareStatistics);
+                    }
+
+                    result = true;
+                }
             }
-            GlobalMutex.Unlock();
+            finally
+            {
+                GlobalMutex.Unlock();
+            }
             m_ErrorList.AddRange(GlobalMutex.ErrorList);
             GlobalMutex.ClearErrors();
             return result;
@@ -400,9 +412,9 @@ namespace Agilent.Sa.Module.Security
             static int m_MutexTimeout = 10000; // milliseconds
 
             /// <summary>
-            /// Static and shared by every thread, so this flag is only meaningful while the calling
-            /// thread holds the mutex.
+            /// One flag per thread, as the mutex itself is held by a thread.
             /// </summary>
+            [ThreadStatic]
             public static bool GotMutex;
             public static bool IsValid;
             static List<string> m_ErrorList = new List<string>();

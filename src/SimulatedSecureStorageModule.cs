@@ -22,6 +22,7 @@ namespace Agilent.Sa.Module.Security
 
             IsValid = true;
             this.Initialized = SecureStorageField.Uninitialized;
+            m_SimulateFilename = filename;
 
             if (File.Exists(filename))
             {
@@ -151,8 +152,6 @@ namespace Agilent.Sa.Module.Security
 
                 document.Save(filename);
             }
-
-            m_SimulateFilename = filename;
         }
 
         public override void Erase(uint authCode)
@@ -178,30 +177,35 @@ namespace Agilent.Sa.Module.Security
             if ((whatToErase & SecureStorageField.SerialNumber) > 0)
             {
                 eraseField |= SecureStorageField.SerialNumber;
+                m_SerialNumber = string.Empty;
                 Initialized &= ~SecureStorageField.SerialNumber;
             }
 
             if ((whatToErase & SecureStorageField.ModelNumber) > 0)
             {
                 eraseField |= SecureStorageField.ModelNumber;
+                m_ModelNumber = string.Empty;
                 Initialized &= ~SecureStorageField.ModelNumber;
             }
 
             if ((whatToErase & SecureStorageField.ManufacturingId) > 0)
             {
                 eraseField |= SecureStorageField.ManufacturingId;
+                m_ManufacturingId = string.Empty;
                 Initialized &= ~SecureStorageField.ManufacturingId;
             }
 
             if ((whatToErase & SecureStorageField.Licensing) > 0)
             {
                 eraseField |= SecureStorageField.Licensing;
+                m_Licensing = null;
                 Initialized &= ~SecureStorageField.Licensing;
             }
 
             if ((whatToErase & SecureStorageField.HardwareStatistics) > 0)
             {
                 eraseField |= SecureStorageField.HardwareStatistics;
+                m_HardwareStatistics = null;
                 Initialized &= ~SecureStorageField.HardwareStatistics;
             }
 

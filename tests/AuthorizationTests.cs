@@ -94,6 +94,13 @@ namespace Security.Tests
             Assert.Null(rewritten.Licensing);
             Assert.Equal(SecureStorageField.ModelNumber | SecureStorageField.ManufacturingId | SecureStorageField.HardwareStatistics, rewritten.Initialized);
             Assert.Empty(rewritten.ErrorList);
+
+            BehindTheCheck.Call(rewritten, "EraseData", SecureStorageField.ModelNumber | SecureStorageField.HardwareStatistics);
+            SimulatedSecureStorageModule erased = new SimulatedSecureStorageModule(0, file);
+
+            Assert.Equal("", erased.ModelNumber);
+            Assert.Null(erased.HardwareStatistics);
+            Assert.Equal(SecureStorageField.ManufacturingId, erased.Initialized);
         }
 
         [Fact]
@@ -131,6 +138,9 @@ namespace Security.Tests
             Assert.True(Encryption.VerifyChecksum(stream));
             stream[1] ^= 1;
             Assert.False(Encryption.VerifyChecksum(stream));
+
+            byte[] bytes = Enumerable.Range(0, 100).Select(i => (byte)i).ToArray();
+            Assert.Equal(bytes, Encryption.Decrypt(Encryption.Encrypt(bytes, key), key));
         }
 
         [Theory]

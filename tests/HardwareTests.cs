@@ -79,6 +79,43 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void ValuesLongerThanTheirLatch_AreWrittenTruncated()
+        {
+            Hardware.Build(Hardware.Latches(0));
+            byte[] licensing = Enumerable.Range(0, 1100).Select(i => (byte)i).ToArray();
+            PciSecureStorageModule module = new PciSecureStorageModule(0, 3, 0);
+
+            BehindTheCheck.Write(module, new string('S', 64), "", "", licensing, null);
+
+            Assert.Equal(2, module.ErrorList.Count(error => error.Contains("write truncated")));
+            Assert.Equal(licensing.Take(1016), new PciSecureStorageModule(0, 3, 0).Licensing);
+        }
+
+        [Fact]
+        public void StoredLengthsOutsideTheLatch_AreReadErrors()
+        {
+            Hardware.Build(Hardware.Latches(0));
+            new PciSecureStorageModule(0, 3, 0);
+            Write("DIF SS_EEPROM_SERIALNO_0", new byte[] { 2, 0, 0, 0 });
+            Write("DIF SS_EEPROM_LICENSES_0", new byte[] { 0xD0, 0x07, 0, 0 });
+
+            PciSecureStorageModule module = new PciSecureStorageModule(0, 3, 0);
+
+            Assert.False(module.IsValid);
+            Assert.Equal("", module.SerialNumber);
+            Assert.Equal(1020, module.Licensing.Length);
+            Assert.Equal(new[] { "Error in SecureStorage, Module 0: Read error, invalid stored length; read failure",
+                "Error in SecureStorage, Module 0: Read error, field size too small; read truncated" }, module.ErrorList);
+        }
+
+        static void Write(string latchName, byte[] bytes)
+        {
+            ManagedEepromLatch latch = new ManagedEepromLatch(latchName);
+            latch.Bind();
+            latch.Set(bytes.Length, bytes);
+        }
+
+        [Fact]
         public void MissingLatch_IsAHardwareError()
         {
             Hardware.Build(Hardware.Latches(0, "", "HWSTATS"));

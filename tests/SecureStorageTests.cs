@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Xml;
 using Agilent.Sa.Module.Security;
@@ -46,6 +47,43 @@ namespace Security.Tests
             Assert.Contains(((SecureStorageModule)module).ErrorList, error => error.Contains("Caught AbandonedMutexException, continuing as if OK"));
             Assert.Contains(Storage.Instance.ErrorList, error => error.Contains("Caught AbandonedMutexException, continuing as if OK"));
             Assert.Empty(SecureStorageModule.GlobalMutex.ErrorList);
+        }
+
+        [Fact]
+        public void ALockThatTimesOut_LeavesTheHolderAbleToRelease()
+        {
+            FieldInfo timeout = typeof(SecureStorageModule.GlobalMutex).GetField("m_MutexTimeout", BindingFlags.NonPublic | BindingFlags.Static);
+            object previousTimeout = timeout.GetValue(null);
+            ManualResetEvent held = new ManualResetEvent(false), timedOut = new ManualResetEvent(false), released = new ManualResetEvent(false), done = new ManualResetEvent(false);
+            Thread holder = new Thread(() =>
+            {
+                SecureStorageModule.GlobalMutex.Lock();
+                held.Set();
+                timedOut.WaitOne();
+                SecureStorageModule.GlobalMutex.Unlock();
+                released.Set();
+                done.WaitOne();
+            });
+            try
+            {
+                timeout.SetValue(null, 100);
+                holder.Start();
+                held.WaitOne();
+                Assert.Throws<TimeoutException>(() => SecureStorageModule.GlobalMutex.Lock());
+                timedOut.Set();
+                released.WaitOne();
+
+                SecureStorageModule.GlobalMutex.Lock();
+                SecureStorageModule.GlobalMutex.Unlock();
+                Assert.Equal(new[] { "Error in GlobalMutex: Lock timeout after 10 seconds." }, SecureStorageModule.GlobalMutex.ErrorList);
+            }
+            finally
+            {
+                timeout.SetValue(null, previousTimeout);
+                done.Set();
+                holder.Join();
+                SecureStorageModule.GlobalMutex.ClearErrors();
+            }
         }
     }
 }
