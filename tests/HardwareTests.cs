@@ -96,8 +96,8 @@ namespace Security.Tests
         {
             Hardware.Build(Hardware.Latches(0));
             new PciSecureStorageModule(0, 3, 0);
-            Write("DIF SS_EEPROM_SERIALNO_0", new byte[] { 2, 0, 0, 0 });
-            Write("DIF SS_EEPROM_LICENSES_0", new byte[] { 0xD0, 0x07, 0, 0 });
+            Hardware.Write("DIF SS_EEPROM_SERIALNO_0", new byte[] { 2, 0, 0, 0 });
+            Hardware.Write("DIF SS_EEPROM_LICENSES_0", new byte[] { 0xD0, 0x07, 0, 0 });
 
             PciSecureStorageModule module = new PciSecureStorageModule(0, 3, 0);
 
@@ -106,13 +106,6 @@ namespace Security.Tests
             Assert.Equal(1020, module.Licensing.Length);
             Assert.Equal(new[] { "Error in SecureStorage, Module 0: Read error, invalid stored length; read failure",
                 "Error in SecureStorage, Module 0: Read error, field size too small; read truncated" }, module.ErrorList);
-        }
-
-        static void Write(string latchName, byte[] bytes)
-        {
-            ManagedEepromLatch latch = new ManagedEepromLatch(latchName);
-            latch.Bind();
-            latch.Set(bytes.Length, bytes);
         }
 
         [Fact]

@@ -122,5 +122,12 @@ namespace Security.Tests
             latch.Get(bytes.Length, bytes);
             return bytes;
         }
+
+        internal static void Write(string latchName, byte[] bytes)
+        {
+            ManagedEepromLatch latch = new ManagedEepromLatch(latchName);
+            latch.Bind();
+            latch.Set(bytes.Length, bytes);
+        }
     }
 }
