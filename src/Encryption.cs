@@ -152,9 +152,8 @@ namespace Agilent.Sa.Module.Security
         
         static byte[] ComputeChecksum(byte[] source)
         {
-            MD5 md5 = System.Security.Cryptography.MD5.Create();
-            byte[] md5Hash = md5.ComputeHash(source);
-            return md5Hash;
+            MD5 md5 = MD5.Create();
+            return md5.ComputeHash(source);
         }
 
         public static int ChecksumSize { get { return mc_MD5ChecksumSize; } }

@@ -669,7 +669,7 @@ namespace Agilent.Sa.Module.Security
                 if (DataValid(tempEeprom))
                 {
                     // The first four bytes contain the length of eepromBytes we need to query and return.
-                    lengthReadFromEeprom = (int)(
+                    lengthReadFromEeprom = (
                     (tempEeprom[0] << (0 << 3)) |
                     (tempEeprom[1] << (1 << 3)) |
                     (tempEeprom[2] << (2 << 3)) |

@@ -138,14 +138,14 @@ namespace Agilent.Sa.Module.Security
                 }
 
                 // Write out anything new to the device
-                if ((int)toWrite != 0)
+                if (toWrite != SecureStorageField.Uninitialized)
                 {
                     CommitData(toWrite);
                     result = true;
                 }
 
                 // Erase anything new from the device
-                if ((int)toErase != 0)
+                if (toErase != SecureStorageField.Uninitialized)
                 {
                     EraseData(toErase);
                     result = true;
@@ -277,8 +277,7 @@ namespace Agilent.Sa.Module.Security
             {
                 // Not locked: the challenge comes from the authentication service keyed by
                 // ConfigName and reads no module field.
-                uint response = AuthenticationService.Instance.GenerateChallengeCode(ConfigName);
-                return response;
+                return AuthenticationService.Instance.GenerateChallengeCode(ConfigName);
             }
         }
 
