@@ -107,17 +107,17 @@ namespace Agilent.Sa.Module.Security
                     }
                     else
                     {
-                        string moduleIdString = string.Empty;
+                        string hexChecksum = string.Empty;
                         for (int crcByteOffset = 0; crcByteOffset < Encryption.ChecksumSize; crcByteOffset++)
                         {
                             // Logs the checksum bytes as hex to tell a corrupt ID from a blank
                             // one.
-                            moduleIdString += data[crcByteOffset + data.Length - Encryption.ChecksumSize].ToString("X2");
+                            hexChecksum += data[crcByteOffset + data.Length - Encryption.ChecksumSize].ToString("X2");
                         }
 
                         // Data is invalid - we need to start over with a new ModuleId
                         // This error states the CRC byte(s) that were carried in the table are malformed (or likely the table is totally empty).
-                        LogError("Read error, checksum failure for Module ID. [" + moduleIdString + "]");
+                        LogError("Read error, checksum failure for Module ID. [" + hexChecksum + "]");
                         // A new key leaves data encrypted under the old key unreadable, so the
                         // return below skips reading the other fields and leaves them empty.
                         m_ModuleId = Encryption.GenerateKey();

@@ -432,9 +432,7 @@ namespace Agilent.Sa.Module.Security
             // locked by the same process/thread within which we execute.
             static GlobalMutex()
             {
-                // exists is used inverted here: true means the open failed and the mutex still has
-                // to be created.
-                bool exists = false;
+                bool createNew = false;
 
                 if (m_Mutex == null)
                 {
@@ -443,7 +441,7 @@ namespace Agilent.Sa.Module.Security
                     try
                     {
                         m_Mutex = Mutex.OpenExisting(m_MutexName);
-                        exists = false;
+                        createNew = false;
                         IsValid = true;
                     }
                     // This is the accepted exception for "does not exist" - it appears
@@ -451,7 +449,7 @@ namespace Agilent.Sa.Module.Security
                     // and rethrow as the following for performance reasons (see Mutex docs).
                     catch (WaitHandleCannotBeOpenedException)
                     {
-                        exists = true;
+                        createNew = true;
                     }
                     // This is the accepted exception for "exists, but this user has no access."
                     // No-one wants this, but we'll catch the exception and recover "gracefully"
@@ -462,19 +460,19 @@ namespace Agilent.Sa.Module.Security
                         // with the name already taken, that constructor will open the existing one
                         // or throw.
                         IsValid = false;
-                        exists = false;
+                        createNew = false;
                     }
 
-                    if (exists || (m_Mutex == null))
+                    if (createNew || (m_Mutex == null))
                     {
                         MutexSecurity mutexSecurity = new MutexSecurity();
                         // The world SID with full control lets processes running under other
                         // accounts open the same mutex.
                         MutexAccessRule accessRule = new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.FullControl, AccessControlType.Allow);
                         mutexSecurity.AddAccessRule(accessRule);
-                        // exists is reused as the out flag of the constructor and is not read
+                        // createNew is reused as the out flag of the constructor and is not read
                         // afterwards.
-                        m_Mutex = new Mutex(false, m_MutexName, out exists, mutexSecurity);
+                        m_Mutex = new Mutex(false, m_MutexName, out createNew, mutexSecurity);
                     }
                 }
             }

@@ -218,7 +218,7 @@ namespace Agilent.Sa.Module.Security
             string xmldata = @"<?xml version=""1.0"" encoding=""UTF-8""?>" +
                         @"<SecureStorageModule xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""></SecureStorageModule>";
             document.LoadXml(xmldata);
-            byte[] encryptedOrHashed = null;
+            byte[] encryptedString = null;
 
             XmlElement element = document.CreateElement("ModuleId");
             if (m_ModuleId == null)
@@ -232,8 +232,8 @@ namespace Agilent.Sa.Module.Security
             if (m_SerialNumber != string.Empty)
             {
                 element = document.CreateElement("SerialNumber");
-                encryptedOrHashed = Encryption.EncryptString(m_SerialNumber, m_ModuleId);
-                element.InnerText = Convert.ToBase64String(encryptedOrHashed);
+                encryptedString = Encryption.EncryptString(m_SerialNumber, m_ModuleId);
+                element.InnerText = Convert.ToBase64String(encryptedString);
                 document.DocumentElement.AppendChild(element);
                 Initialized |= SecureStorageField.SerialNumber;
             }
@@ -246,8 +246,8 @@ namespace Agilent.Sa.Module.Security
             if (m_ModelNumber != string.Empty)
             {
                 element = document.CreateElement("ModelNumber");
-                encryptedOrHashed = Encryption.EncryptString(m_ModelNumber, m_ModuleId);
-                element.InnerText = Convert.ToBase64String(encryptedOrHashed);
+                encryptedString = Encryption.EncryptString(m_ModelNumber, m_ModuleId);
+                element.InnerText = Convert.ToBase64String(encryptedString);
                 document.DocumentElement.AppendChild(element);
                 Initialized |= SecureStorageField.ModelNumber;
             }
@@ -260,8 +260,8 @@ namespace Agilent.Sa.Module.Security
             if (m_ManufacturingId != string.Empty)
             {
                 element = document.CreateElement("ManufacturingId");
-                encryptedOrHashed = Encryption.EncryptString(m_ManufacturingId, m_ModuleId);
-                element.InnerText = Convert.ToBase64String(encryptedOrHashed);
+                encryptedString = Encryption.EncryptString(m_ManufacturingId, m_ModuleId);
+                element.InnerText = Convert.ToBase64String(encryptedString);
                 document.DocumentElement.AppendChild(element);
                 Initialized |= SecureStorageField.ManufacturingId;
             }
